@@ -23,8 +23,9 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
 
         private const string ExternalDataLocalEndPointKey = "OUT_TUNNEL_LOCAL_EP";
         /// <summary>
-        /// Target of the probe connect in Initialize. The route filter watches for it to learn
-        /// which interface carries outbound traffic. Nothing needs to answer at this address.
+        /// Target of the probe connect in Initialize when the settings name none. The route filter
+        /// watches for it to learn which interface carries outbound traffic. Nothing needs to
+        /// answer at this address.
         /// </summary>
         private const string ExternalInitializeAddress = "8.8.8.8";
         private const string DefaultIpAddressMask = "255.255.255.255";
@@ -414,13 +415,16 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             // wait below.
             _externalInterfaceEvent.Reset();
 
+            // The host's setting names the probe address; the constant stands when it is empty.
+            string externalProbeAddress = string.IsNullOrEmpty(HttpTunnelClientSettings.ExternalProbeAddress)
+                ? ExternalInitializeAddress : HttpTunnelClientSettings.ExternalProbeAddress;
             var externalInterfaceIndexRouteFilter = new RouteFilter(TraceHelper, HttpTunnelClientSettings,
-                                                                    ExternalInitializeAddress, _initializePort);
+                                                                    externalProbeAddress, _initializePort);
 
             externalInterfaceIndexRouteFilter.Received += ExternalInterfaceIndexRouteFilterReceived;
             externalInterfaceIndexRouteFilter.Run(signalDestinationAddress);
 
-            TryConnect(ExternalInitializeAddress);
+            TryConnect(externalProbeAddress);
 
             // If the external probe is seen, the handler sets the event and no custom gateway is
             // used. On timeout, the fallback below sets _defaultGatewayIpAddess, and from then on
@@ -521,7 +525,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             // the lookup below throws.
             SocketHelper.SendCloseSignal(signalDestinationAddress, _initializePort);
 
-            DnsAddressCollection dnsAddressCollection = GetInterNetworkInterface().GetIPProperties().DnsAddresses;
+            IPAddressCollection dnsAddressCollection = GetInterNetworkInterface().GetIPProperties().DnsAddresses;
 
             foreach (IPAddress dnsAddress in dnsAddressCollection)
             {
@@ -560,9 +564,9 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
 
                 if (TraceHelper.IsVerbose)
                 {
-                    // Only read for tracing. LocalEndPoint is available once the connect attempt
-                    // has bound the socket.
-                    int localPort = ((IPEndPoint)tcpClient.Client.LocalEndPoint).Port;
+                    // Only read for tracing. LocalEndPoint is null while the connect is still
+                    // pending, which the probe's unanswered connect may well be.
+                    int localPort = tcpClient.Client.LocalEndPoint == null ? 0 : ((IPEndPoint)tcpClient.Client.LocalEndPoint).Port;
                     string TAGMessage = String.Format("{0} - TryConnect with local port {1}.", GetType().Name, localPort);
                     TraceHelper.WriteLine(TAGMessage, TraceLevel.Verbose);
                 }

@@ -11,6 +11,7 @@ using BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert;
 
 using System.Net;
 using System.Net.Sockets;
+using SourceFilter = BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert.SourceFilter;
 
 namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
 

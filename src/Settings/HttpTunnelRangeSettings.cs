@@ -60,10 +60,12 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Settings
                 if (addressPort.NetAddressStart == 0)
                     continue;
 
-                // Both port bounds are inclusive and are compared in the same form as the NetPort
-                // fields.
+                // Both port bounds are inclusive. The port is compared in host order, since
+                // network-order values don't keep the order of the ports (8272 would fall
+                // between 8000 and 8100).
+                var port = WinDivertWrapperCommon.ntohs(netPort);
                 if(addressPort.Contains(netAddress) && 
-                    (netPort >= addressPort.NetPortStart && netPort <= addressPort.NetPortEnd))
+                    (port >= addressPort.PortStart && port <= addressPort.PortEnd))
                         return true;
             }
             return false;
