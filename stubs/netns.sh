@@ -94,7 +94,8 @@ case "${1:-}" in
         build
         trap down EXIT
         up
-        run client dotnet test "$ROOT/tests/BelvoVik.Tac.ClientServices.Tunnel.Client.Tests" -c Release --no-build "$@"
+        run client dotnet test "$ROOT/tests/BelvoVik.Tac.ClientServices.Tunnel.Client.Tests" -c Release --no-build \
+            --blame-hang --blame-hang-timeout 5m --blame-hang-dump-type none "$@"
         ;;
     example)
         shift

@@ -105,7 +105,8 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Tests
             while ((length = stream.Read(buffer, 0, buffer.Length)) > 0)
                 answer.Append(Encoding.ASCII.GetString(buffer, 0, length));
             var text = answer.ToString();
-            return text.Substring(text.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4).Trim();
+            var body = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            return body < 0 ? text : text.Substring(body + 4).Trim();
         }
 
         /// <summary>
