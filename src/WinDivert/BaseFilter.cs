@@ -21,7 +21,6 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
     {
         private const string SignalFilterCondition = "ip.DstAddr == {0}";
 
-        private readonly IHttpTunnelClientSettings _httpTunnelClientSettings;
         private readonly BaseTunnelSettings _tunnelSettings;
         private readonly ManualResetEvent _closedEvent = new ManualResetEvent(false);
         private IntPtr _handle = IntPtr.Zero;
@@ -33,7 +32,6 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             BaseTunnelSettings tunnelSettings)
             : base(traceHelper)
         {
-            _httpTunnelClientSettings = httpTunnelClientSettings;
             _tunnelSettings = tunnelSettings;
             _createTimeUtc = DateTime.UtcNow;
         }
@@ -52,11 +50,6 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
         public BaseTunnelSettings TunnelSettings
         {
             get { return _tunnelSettings; }
-        }
-
-        public IHttpTunnelClientSettings HttpTunnelClientSettings
-        {
-            get { return _httpTunnelClientSettings; }
         }
 
         /// <summary>

@@ -4,10 +4,11 @@ using System.Runtime.InteropServices;
 namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
 {
     /// <summary>
-    /// The WinDivert calls of the driver's user-mode library for a 64-bit process; the library
-    /// of that bitness is the one found beside the program.
+    /// The WinDivert calls of the driver's user-mode library. Its 32- and 64-bit builds share the
+    /// name WinDivert.dll, and the one of the process's bitness is the one found beside the
+    /// program, so WinDivertWrapper32 imports the same calls.
     /// </summary>
-    internal static class WinDivertWrapper64
+    internal abstract class WinDivertWrapper64
     {
         private const string WinDivertLibrary = "WinDivert.dll";
 
