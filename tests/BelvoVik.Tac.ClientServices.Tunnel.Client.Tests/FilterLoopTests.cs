@@ -131,17 +131,9 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Tests
                 filter.Run(AddressHelper.GetNextLocalIp());
                 try
                 {
-                    raw.ReceiveTimeout = 3000;
                     Connects("10.1.2.3", 80);
-                    var packet = new byte[65536];
-                    var synAck = false;
-                    while (!synAck)
-                    {
-                        var length = raw.Receive(packet);
-                        var tcp = (packet[0] & 0x0f) * 4;
-                        synAck = length > tcp + 13 && new IPAddress(new[] { packet[12], packet[13], packet[14], packet[15] }).ToString() == localServer &&
-                                 (packet[tcp] << 8 | packet[tcp + 1]) == localPort && (packet[tcp + 13] & 0x12) == 0x12;
-                    }
+                    // SYN and ACK
+                    Assert.True(Net.SeeTcpPacket(raw, localServer, localPort, 0x12));
                 }
                 finally
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -107,6 +108,32 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Tests
             var text = answer.ToString();
             var body = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
             return body < 0 ? text : text.Substring(body + 4).Trim();
+        }
+
+        /// <summary>
+        /// True when a TCP packet from address:port with all of flags set comes in within 3
+        /// seconds; raw is a raw TCP socket, which sees a copy of every TCP packet that comes in.
+        /// </summary>
+        public static bool SeeTcpPacket(Socket raw, string address, int port, int flags)
+        {
+            var packet = new byte[65536];
+            var deadline = DateTime.UtcNow.AddSeconds(3);
+            raw.ReceiveTimeout = 3000;
+            try
+            {
+                while (DateTime.UtcNow < deadline)
+                {
+                    var length = raw.Receive(packet);
+                    var tcp = (packet[0] & 0x0f) * 4;
+                    if (length > tcp + 13 && new IPAddress(new[] { packet[12], packet[13], packet[14], packet[15] }).ToString() == address &&
+                        (packet[tcp] << 8 | packet[tcp + 1]) == port && (packet[tcp + 13] & flags) == flags)
+                        return true;
+                }
+            }
+            catch (SocketException)
+            {
+            }
+            return false;
         }
 
         /// <summary>

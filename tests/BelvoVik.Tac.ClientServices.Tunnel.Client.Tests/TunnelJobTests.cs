@@ -219,17 +219,9 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Tests
                 var second = client.CreateTunnel(Tunnel(true, "10.1.2.3:80"), null);
                 Assert.Contains("via 10.9.9.53", Route("10.1.2.3"));
 
-                raw.ReceiveTimeout = 3000;
-                var connect = new TcpClient().ConnectAsync("10.1.2.3", 81);
-                var packet = new byte[65536];
-                var reset = false;
-                while (!reset)
-                {
-                    var length = raw.Receive(packet);
-                    var tcp = (packet[0] & 0x0f) * 4;
-                    reset = length > tcp + 13 && packet[12] == 10 && packet[13] == 1 && packet[14] == 2 && packet[15] == 3 &&
-                            (packet[tcp] << 8 | packet[tcp + 1]) == 81 && (packet[tcp + 13] & 0x04) != 0;
-                }
+                new TcpClient().ConnectAsync("10.1.2.3", 81);
+                // RST
+                Assert.True(Net.SeeTcpPacket(raw, "10.1.2.3", 81, 0x04));
 
                 // The route is counted: it stays while a tunnel still holds it.
                 client.CloseTunnel(first);
