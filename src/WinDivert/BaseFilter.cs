@@ -138,6 +138,16 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             if (TraceHelper.IsWinDivertVerbose)
                 WriteTraceMessageVerbose(string.Format("{0}({1}).ProcessPacket(). Enter.", GetType().Name, (MethodBase.GetCurrentMethod().DeclaringType ?? GetType()).Name));
 
+            // Source filters have no handler, and they see every packet of their connection: the
+            // event's strings are built only for a handler.
+            var received = Received;
+            if (received == null)
+            {
+                if (TraceHelper.IsWinDivertVerbose)
+                    WriteTraceMessageVerbose(string.Format("{0}({1}).ProcessPacket(). Exit. No handler.", GetType().Name, (MethodBase.GetCurrentMethod().DeclaringType ?? GetType()).Name));
+                return true;
+            }
+
             var address = (WinDivertWrapperCommon.DIVERT_ADDRESS*)filterNetworkPacket.AddressPtr;
             var ipHeader = (WinDivertWrapperCommon.WINDIVERT_IPHDR*)filterNetworkPacket.IpPtr;
             var tcpHeader = (WinDivertWrapperCommon.WINDIVERT_TCPHDR*)filterNetworkPacket.TcpPtr;
@@ -157,9 +167,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
                 ipHeader == null ? null : AddressHelper.ConvertReverse(ipHeader->DstAddr), destinationPort,
                 ipHeader == null ? null : AddressHelper.ConvertReverse(ipHeader->SrcAddr), sourcePort);
 
-            var received = Received;
-            if (received != null)
-                received(this, e);
+            received(this, e);
 
             if (TraceHelper.IsWinDivertVerbose)
                 WriteTraceMessageVerbose(string.Format("{0}({1}).ProcessPacket(). Exit. IsCancel: {2}.", GetType().Name, (MethodBase.GetCurrentMethod().DeclaringType ?? GetType()).Name, e.IsCancel));
