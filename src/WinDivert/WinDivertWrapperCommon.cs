@@ -332,7 +332,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             public uint Syn
             {
                 get { return (uint)(bitvector1 & 0x0200) / 0x0200; }
-                set { bitvector1 |= (ushort)(value * 0x0200); }
+                set { bitvector1 = (ushort)((bitvector1 & ~0x0200u) | (value * 0x0200)); }
             }
 
             public uint Rst
@@ -344,19 +344,19 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             public uint Psh
             {
                 get { return (uint)(bitvector1 & 0x0800) / 0x0800; }
-                set { bitvector1 |= (ushort)(value * 0x0800); }
+                set { bitvector1 = (ushort)((bitvector1 & ~0x0800u) | (value * 0x0800)); }
             }
 
             public uint Ack
             {
                 get { return (uint)(bitvector1 & 0x1000) / 0x1000; }
-                set { bitvector1 |= (ushort)(value * 0x1000); }
+                set { bitvector1 = (ushort)((bitvector1 & ~0x1000u) | (value * 0x1000)); }
             }
 
             public uint Urg
             {
                 get { return (uint)(bitvector1 & 0x2000) / 0x2000; }
-                set { bitvector1 |= (ushort)(value * 0x2000); }
+                set { bitvector1 = (ushort)((bitvector1 & ~0x2000u) | (value * 0x2000)); }
             }
 
             public uint Reserved2

@@ -111,7 +111,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Tests
         }
 
         /// <summary>
-        /// True when a TCP packet from address:port with all of flags set comes in within 3
+        /// True when a TCP packet from address:port with exactly flags set comes in within 3
         /// seconds; raw is a raw TCP socket, which sees a copy of every TCP packet that comes in.
         /// </summary>
         public static bool SeeTcpPacket(Socket raw, string address, int port, int flags)
@@ -126,7 +126,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Tests
                     var length = raw.Receive(packet);
                     var tcp = (packet[0] & 0x0f) * 4;
                     if (length > tcp + 13 && new IPAddress(new[] { packet[12], packet[13], packet[14], packet[15] }).ToString() == address &&
-                        (packet[tcp] << 8 | packet[tcp + 1]) == port && (packet[tcp + 13] & flags) == flags)
+                        (packet[tcp] << 8 | packet[tcp + 1]) == port && packet[tcp + 13] == flags)
                         return true;
                 }
             }
