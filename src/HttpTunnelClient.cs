@@ -281,10 +281,17 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                 }
 
                 // IDs are collected and removed after the loop, because removing from a Dictionary
-                // while enumerating it throws.
+                // while enumerating it throws. GetExistingTunnel changes the map under the
+                // _localServers lock, so a copy taken under it is enumerated, and the removal
+                // below takes it too.
                 var removedLocalServers = new List<Guid>();
+                KeyValuePair<Guid, DateTime>[] inactiveLocalServers;
+                lock (_localServers)
+                {
+                    inactiveLocalServers = _inactiveLocalServers.ToArray();
+                }
                 foreach (
-                    KeyValuePair<Guid, DateTime> keyValuePair in _inactiveLocalServers)
+                    KeyValuePair<Guid, DateTime> keyValuePair in inactiveLocalServers)
                 {
                     // Example: with TunnelInactivityInterval = 60000, a tunnel first seen idle at
                     // 10:00:00 UTC is closed on the first tick at or after 10:01:00.
@@ -315,9 +322,12 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
 
                     removedLocalServers.Add(keyValuePair.Key);
                 }
-                foreach (Guid removedLocalServer in removedLocalServers)
+                lock (_localServers)
                 {
-                    _inactiveLocalServers.Remove(removedLocalServer);
+                    foreach (Guid removedLocalServer in removedLocalServers)
+                    {
+                        _inactiveLocalServers.Remove(removedLocalServer);
+                    }
                 }
 
                 lock (_pendingFilters)
@@ -559,7 +569,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             }
             try
             {
-                var tcpClient = new TcpClient();
+                using var tcpClient = new TcpClient();
                 tcpClient.BeginConnect(address, _initializePort, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(100));
 
                 if (TraceHelper.IsVerbose)
@@ -615,12 +625,12 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                 TraceHelper.WriteLine("HttpTunnelClient.ExternalInterfaceIndexRouteFilterReceived(). Enter.",
                                       TraceLevel.Verbose);
             }
-            // The event is set first, and the indexes are assigned just after it. A waiter that
-            // resumes at once could still see the previous index values.
-            _externalInterfaceEvent.Set();
+            // The indexes are assigned before the event is set, so a waiter that resumes at once
+            // sees them.
             ((RouteFilter)sender).Received -= ExternalInterfaceIndexRouteFilterReceived;
             ExternalInterfaceIndex = e.InterfaceIndex;
             ExternalSubInterfaceIndex = e.SubInterfaceIndex;
+            _externalInterfaceEvent.Set();
             e.IsCancel = true;
             if (TraceHelper.IsVerbose)
             {
@@ -894,7 +904,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                             "HttpTunnelClient.AddTunnelGateway(). IP: " + ipAddress + ". Mask: " + mask + ". Route. Arguments: " +
                             strParams + ".", TraceLevel.Verbose);
                     }
-                    var routeProcess = new Process
+                    using var routeProcess = new Process
                                            {
                                                StartInfo =
                                                    {
@@ -1052,7 +1062,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                             "HttpTunnelClient.RemoveTunnelGateway(). IP:" + ipAddress + ". Mask: " + mask +
                             ". Route. Arguments: " + strParams + ".", TraceLevel.Verbose);
                     }
-                    var routeProcess = new Process
+                    using var routeProcess = new Process
                                            {
                                                StartInfo =
                                                    {

@@ -285,12 +285,17 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
                 }
                 var listener = (Socket)ar.AsyncState;
 
+                Socket acceptedClient = null;
                 try {
-                    var acceptedClient = listener.EndAccept(ar);
+                    acceptedClient = listener.EndAccept(ar);
                     AddHttpSession(acceptedClient);
                 } catch (ObjectDisposedException) {
                 } catch (Exception ex) {
                     TraceHelper.DumpException("LocalServer.AcceptCallback(). Error.", ex);
+                    // A connection that got no session is closed, not left open.
+                    if (acceptedClient != null) {
+                        acceptedClient.Close();
+                    }
                 }
             } catch (Exception ex) {
                 TraceHelper.DumpException("LocalServer.AcceptCallback(). Error.", ex);
@@ -329,9 +334,12 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
                 WriteTraceMessageVerbose("LocalServer.AddHttpSession(). Enter. Port: " + remotePort.ToString() + ".");
             }
             var sourceFilter = FindSourceFilter(remotePort);
-            // Only a warning is written here; execution continues with a null filter.
+            // Without a source filter the real destination is unknown, so the connection is
+            // closed with a warning and gets no session.
             if (sourceFilter == null) {
-                WriteTraceMessage("LocalServer.AddHttpSession(). Enter. Source filter not found.", TraceLevel.Warning);
+                WriteTraceMessage("LocalServer.AddHttpSession(). Exit. Source filter not found.", TraceLevel.Warning);
+                clientSocket.Close();
+                return null;
             }
             var id = Guid.NewGuid();
 

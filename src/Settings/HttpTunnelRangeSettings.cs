@@ -35,11 +35,11 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Settings
             if (_str == null)
             {
                 var adrStr = "HttpTunnelRangeSettings {";
-                // A range whose start equals its end prints once, otherwise as start-end; the Trim
-                // drops the trailing ", ".
+                // A range whose start equals its end, or a single address with an empty end,
+                // prints once, otherwise as start-end; the Trim drops the trailing ", ".
                 if (AddressPortRanges != null)
                     foreach (var addressPort in AddressPortRanges)
-                        adrStr += (addressPort.AddressStart != addressPort.AddressEnd ? 
+                        adrStr += (!string.IsNullOrEmpty(addressPort.AddressEnd) && addressPort.AddressStart != addressPort.AddressEnd ? 
                             addressPort.AddressStart + "-" + addressPort.AddressEnd : addressPort.AddressStart) + ":" + 
                             (addressPort.PortStart != addressPort.PortEnd ? addressPort.PortStart + "-" + addressPort.PortEnd : addressPort.PortStart.ToString()) + ", ";
                 adrStr = adrStr.Trim(',', ' ');

@@ -71,6 +71,13 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             uint dstAddr = ipHeader->DstAddr;
             ushort srcPort = tcpHeader->SrcPort;
             ushort dstPort = tcpHeader->DstPort;
+            // As RFC 793 has it, the reset takes its sequence number from the caught packet's
+            // acknowledgment (0 without one) and acknowledges all the caught packet holds (its
+            // data, SYN and FIN), so the local stack accepts it, also in SYN-SENT.
+            uint seqNum = tcpHeader->Ack == 1 ? tcpHeader->AckNum : 0;
+            uint ackNum = WinDivertWrapperCommon.ntohl((uint)(WinDivertWrapperCommon.ntohl(tcpHeader->SeqNum) +
+                WinDivertWrapperCommon.ntohs(ipHeader->Length) - (ipHeader->HdrLength + tcpHeader->HdrLength) * 4 +
+                tcpHeader->Syn + tcpHeader->Fin));
             WinDivertWrapperCommon.WINDIVERT_DIRECTION direction = address->Direction;
             // A reset for an outbound packet has to be injected as inbound so the local stack
             // receives it, and the reverse for inbound.
@@ -122,15 +129,17 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
 
             tcpHeader->SrcPort = dstPort;
             tcpHeader->DstPort = srcPort;
+            tcpHeader->SeqNum = seqNum;
+            tcpHeader->AckNum = ackNum;
 
-            // Only Rst and Fin stay set; Syn, Psh, Ack and Urg are cleared so the packet reads as
-            // a plain teardown.
+            // Rst, Fin and Ack (for the acknowledgment number above) are set; Syn, Psh and Urg are
+            // cleared so the packet reads as a plain teardown.
             tcpHeader->Fin = 1;
 
             tcpHeader->Syn = 0;
             tcpHeader->Rst = 1;
             tcpHeader->Psh = 0;
-            tcpHeader->Ack = 0;
+            tcpHeader->Ack = 1;
             tcpHeader->Urg = 0;
             address->Direction = newDirection;
 

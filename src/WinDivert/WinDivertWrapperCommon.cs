@@ -326,7 +326,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             {
                 // Each flag getter divides by its own mask, so it returns 0 or 1.
                 get { return (uint)(bitvector1 & 0x0100) / 0x0100; }
-                set { bitvector1 |= (ushort)(value * 0x0100); }
+                set { bitvector1 = (ushort)((bitvector1 & ~0x0100u) | (value * 0x0100)); }
             }
 
             public uint Syn
@@ -338,7 +338,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             public uint Rst
             {
                 get { return (uint)(bitvector1 & 0x0400) / 0x0400; }
-                set { bitvector1 |= (ushort)(value * 0x0400); }
+                set { bitvector1 = (ushort)((bitvector1 & ~0x0400u) | (value * 0x0400)); }
             }
 
             public uint Psh
@@ -393,7 +393,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
 
             public byte Version
             {
-                get { return (byte)(Header >> 4); }
+                get { return (byte)((Header >> 4) & 0x0F); }
             }
         }
 

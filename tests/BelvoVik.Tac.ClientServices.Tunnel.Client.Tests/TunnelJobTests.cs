@@ -220,11 +220,14 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.Tests
                 Assert.Contains("via 10.9.9.53", Route("10.1.2.3"));
 
                 // A caught TCP header from port 50000 to 81 with SYN, PSH, ACK and URG set comes
-                // back as RST|FIN alone.
+                // back as RST|FIN|ACK alone.
                 var header = new byte[20];
                 header[0] = 0xC3; header[1] = 0x50; header[3] = 81; header[12] = 0x50; header[13] = 0x3A;
                 raw.SendTo(header, new IPEndPoint(IPAddress.Parse("10.1.2.3"), 0));
-                Assert.True(Net.SeeTcpPacket(raw, "10.1.2.3", 81, 0x05));
+                Assert.True(Net.SeeTcpPacket(raw, "10.1.2.3", 81, 0x15));
+                // The reset acknowledges the client's SYN, so a plain connect is refused at once.
+                var refused = Assert.Throws<AggregateException>(() => Net.Connect("10.1.2.3", 81));
+                Assert.Equal(SocketError.ConnectionRefused, ((SocketException)refused.InnerException).SocketErrorCode);
 
                 // The route is counted: it stays while a tunnel still holds it.
                 client.CloseTunnel(first);
