@@ -600,7 +600,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
                         0);
                 }
 
-                WinDivertWrapperCommon.IPUD_PPACKET* ipUdpPacketI = (WinDivertWrapperCommon.IPUD_PPACKET*)ipUdpPacketPtr;
+                WinDivertWrapperCommon.IPUDP_PACKET* ipUdpPacketI = (WinDivertWrapperCommon.IPUDP_PACKET*)ipUdpPacketPtr;
                 WinDivertWrapperCommon.WINDIVERT_IPHDR* readIpPtr = (WinDivertWrapperCommon.WINDIVERT_IPHDR*)filterNetworkPacket.IpPtr;
 
                 ipUdpPacketI->ip.bitvector1 = readIpPtr->bitvector1;
@@ -760,7 +760,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
                     Marshal.WriteByte(ipv6UdpPacketPtr, i, 0);
                 }
 
-                WinDivertWrapperCommon.IPV6UD_PPACKET* ipv6UdpPacketI = (WinDivertWrapperCommon.IPV6UD_PPACKET*)ipv6UdpPacketPtr;
+                WinDivertWrapperCommon.IPV6UDP_PACKET* ipv6UdpPacketI = (WinDivertWrapperCommon.IPV6UDP_PACKET*)ipv6UdpPacketPtr;
                 WinDivertWrapperCommon.WINDIVERT_IPV6HDR* readIpPtr = (WinDivertWrapperCommon.WINDIVERT_IPV6HDR*)filterNetworkPacket.Ipv6Ptr;
 
                 ipv6UdpPacketI->ipv6.Header = readIpPtr->Header;

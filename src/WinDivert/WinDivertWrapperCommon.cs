@@ -405,13 +405,13 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             public WINDIVERT_IPHDR ip;
             public WINDIVERT_TCPHDR tcp;
         }
-        internal struct IPUD_PPACKET
+        internal struct IPUDP_PACKET
         {
             public WINDIVERT_IPHDR ip;
             public WINDIVERT_UDPHDR udp;
             public unsafe void* Data;
         }
-        internal struct IPV6UD_PPACKET
+        internal struct IPV6UDP_PACKET
         {
             public WINDIVERT_IPV6HDR ipv6;
             public WINDIVERT_UDPHDR udp;
@@ -441,7 +441,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             //Marshal.SizeOf returns size in _aligned_ bytes
 
             //IPv6
-            IPV6UD_PPACKET ipv6HeaderSizeHelper = new IPV6UD_PPACKET
+            IPV6UDP_PACKET ipv6HeaderSizeHelper = new IPV6UDP_PACKET
             {
                 ipv6 =
                 {
@@ -461,7 +461,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             };
             Ip6HeaderSize = Marshal.SizeOf(ipv6HeaderSizeHelper.ipv6);
 
-            IPUD_PPACKET udpHeaderSizeHelper = new IPUD_PPACKET
+            IPUDP_PACKET udpHeaderSizeHelper = new IPUDP_PACKET
             {
                 udp =
                 {
@@ -474,7 +474,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             UdpHeaderSize = Marshal.SizeOf(udpHeaderSizeHelper.udp);
 
             //IPv4
-            IPUD_PPACKET ipHeaderSizeHelper = new IPUD_PPACKET
+            IPUDP_PACKET ipHeaderSizeHelper = new IPUDP_PACKET
             {
                 ip =
                 {
