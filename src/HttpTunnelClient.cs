@@ -2540,7 +2540,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                            LocalInterfaceIndex = LocalInterfaceIndex,
                            LocalSubInterfaceIndex = LocalSubInterfaceIndex,
                            ExternalInterfaceIndex = ExternalInterfaceIndex,
-                           ExternalSubSubInterfaceIndex = ExternalSubInterfaceIndex,
+                           ExternalSubInterfaceIndex = ExternalSubInterfaceIndex,
                            LocalAddressPort = localAddressPort,
                            LocalSourceAddress = localAddressPort.Address,
                            SignalDestinationAddress = signalDestinationAddress,

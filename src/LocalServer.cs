@@ -84,7 +84,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
             set;
         }
 
-        public uint ExternalSubSubInterfaceIndex {
+        public uint ExternalSubInterfaceIndex {
             get;
             set;
         }
@@ -476,7 +476,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
             // captured packet, and it is matched on the external interface.
             var sfd = new SourceFilterData() {
                 InterfaceIndex = ExternalInterfaceIndex,
-                SubInterfaceIndex = ExternalSubSubInterfaceIndex,
+                SubInterfaceIndex = ExternalSubInterfaceIndex,
                 AddressPorts = addressPorts,
 
                 SourceAddress = e.DestinationAddress,
