@@ -33,7 +33,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
         /// The period of the idle check in milliseconds. BackgroundWorker also uses it to re-arm
         /// the timer.
         /// </summary>
-        private const int BackroundTimerInterval = 5000;
+        private const int BackgroundTimerInterval = 5000;
         /// <summary>
         /// How long Initialize waits for the external probe to be seen before it falls back to a
         /// DNS server address as the route gateway.
@@ -75,12 +75,12 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
         protected readonly ITraceHelper TraceHelper;
         private readonly object _syncRoot = new object();
 
-        private Timer _backroundTimer;
+        private Timer _backgroundTimer;
         /// <summary>
         /// Set only when the external probe times out. When it is non-null, tunnels add host routes
         /// through it; see IsCustomDefaultGatewayDefined.
         /// </summary>
-        private IPAddress _defaultGatewayIpAddess;
+        private IPAddress _defaultGatewayIpAddress;
         private bool _disposed;
         private DnsFilter _dnsFilter;
         protected uint ExternalInterfaceIndex;
@@ -122,8 +122,8 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
 
             // The timer is created disarmed so the callback cannot fire before the field is
             // assigned. The next line starts the periodic schedule.
-            _backroundTimer = new Timer(BackgroundWorker, null, Timeout.Infinite, Timeout.Infinite);
-            _backroundTimer.Change(BackroundTimerInterval, BackroundTimerInterval);
+            _backgroundTimer = new Timer(BackgroundWorker, null, Timeout.Infinite, Timeout.Infinite);
+            _backgroundTimer.Change(BackgroundTimerInterval, BackgroundTimerInterval);
 
             // The event starts unsignalled; Initialize resets it again before its own wait.
             _externalInterfaceEvent.Reset();
@@ -239,17 +239,17 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             {
                 // A null timer means disposal has started. The check is repeated under _syncRoot
                 // because disposal can null the field between the two reads.
-                if (_backroundTimer == null)
+                if (_backgroundTimer == null)
                 {
                     return;
                 }
                 lock (_syncRoot)
                 {
-                    if (_backroundTimer != null)
+                    if (_backgroundTimer != null)
                     {
                         // -1 (Timeout.Infinite) for both values stops further callbacks until
                         // finally re-arms the timer.
-                        _backroundTimer.Change(-1, -1);
+                        _backgroundTimer.Change(-1, -1);
                     }
                     else
                     {
@@ -377,13 +377,13 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             {
                 // The timer is re-armed only while the client is alive. The second null check runs
                 // under the lock so it cannot race with DisposeInternal nulling the field.
-                if (!_disposed && _backroundTimer != null)
+                if (!_disposed && _backgroundTimer != null)
                 {
                     lock (_syncRoot)
                     {
-                        if (_backroundTimer != null)
+                        if (_backgroundTimer != null)
                         {
-                            _backroundTimer.Change(BackroundTimerInterval, BackroundTimerInterval);
+                            _backgroundTimer.Change(BackgroundTimerInterval, BackgroundTimerInterval);
                         }
                     }
                 }
@@ -437,7 +437,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             TryConnect(externalProbeAddress);
 
             // If the external probe is seen, the handler sets the event and no custom gateway is
-            // used. On timeout, the fallback below sets _defaultGatewayIpAddess, and from then on
+            // used. On timeout, the fallback below sets _defaultGatewayIpAddress, and from then on
             // every tunnel adds host routes.
             if (!_externalInterfaceEvent.WaitOne(TimeSpan.FromMilliseconds(ExternalInterfaceTimeout)))
             {
@@ -493,16 +493,16 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                     continue;
                 }
 
-                IPInterfaceProperties iPInterfaceProperties = networkInterface.GetIPProperties();
+                IPInterfaceProperties ipInterfaceProperties = networkInterface.GetIPProperties();
                 // Interfaces without IPv4 DNS servers are skipped, because the caller uses a DNS
                 // server address as its gateway.
-                if (iPInterfaceProperties == null || iPInterfaceProperties.DnsAddresses == null ||
-                    iPInterfaceProperties.DnsAddresses.Count == 0)
+                if (ipInterfaceProperties == null || ipInterfaceProperties.DnsAddresses == null ||
+                    ipInterfaceProperties.DnsAddresses.Count == 0)
                 {
                     continue;
                 }
 
-                foreach (IPAddress dnsAddress in iPInterfaceProperties.DnsAddresses)
+                foreach (IPAddress dnsAddress in ipInterfaceProperties.DnsAddresses)
                 {
                     if (dnsAddress == null || dnsAddress.AddressFamily != AddressFamily.InterNetwork)
                     {
@@ -544,15 +544,15 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                     continue;
                 }
 
-                _defaultGatewayIpAddess = dnsAddress;
+                _defaultGatewayIpAddress = dnsAddress;
                 break;
             }
 
             if (TraceHelper.IsVerbose)
             {
                 TraceHelper.WriteLine(
-                    "HttpTunnelClient.InitializeDefaultGatewayIpAddress(). Exit. _defaultGatewayIpAddess: " +
-                    _defaultGatewayIpAddess + ".", TraceLevel.Verbose);
+                    "HttpTunnelClient.InitializeDefaultGatewayIpAddress(). Exit. _defaultGatewayIpAddress: " +
+                    _defaultGatewayIpAddress + ".", TraceLevel.Verbose);
             }
         }
 
@@ -722,7 +722,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                     {
                         continue;
                     }
-                    tmpLocalEp = destinationFilter.LocalServerAddess + ":" + destinationFilter.LocalServerPort;
+                    tmpLocalEp = destinationFilter.LocalServerAddress + ":" + destinationFilter.LocalServerPort;
                     break;
                 }
             }
@@ -856,7 +856,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
         }
 
         /// <summary>
-        /// Adds a host route through _defaultGatewayIpAddess the first time a given ip/mask is
+        /// Adds a host route through _defaultGatewayIpAddress the first time a given ip/mask is
         /// used; later uses only raise its counter. An unparsable mask adds nothing and counts
         /// nothing. If route fails with an exception, no count is added.
         /// </summary>
@@ -896,7 +896,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                         }
                         return;
                     }
-                    string strParams = "add " + ipAddress + " mask " + maskAddress + " " + _defaultGatewayIpAddess +
+                    string strParams = "add " + ipAddress + " mask " + maskAddress + " " + _defaultGatewayIpAddress +
                                        " metric " + HttpTunnelClientSettings.DefaultGatewayMetric;
                     if (TraceHelper.IsVerbose)
                     {
@@ -1320,8 +1320,8 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
 
         private bool GetIsIpAddress(string ipString)
         {
-            IPAddress ipAdress;
-            return IPAddress.TryParse(ipString, out ipAdress);
+            IPAddress ipAddress;
+            return IPAddress.TryParse(ipString, out ipAddress);
         }
 
         private string GetDnsIp(string dnsAddress)
@@ -1811,7 +1811,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
 
         private bool IsCustomDefaultGatewayDefined()
         {
-            return (_defaultGatewayIpAddess != null);
+            return (_defaultGatewayIpAddress != null);
         }
 
         /// <summary>
@@ -2029,7 +2029,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                     {
                         continue;
                     }
-                    tmpLocalEp = destinationFilter.LocalServerAddess + ":" + destinationFilter.LocalServerPort;
+                    tmpLocalEp = destinationFilter.LocalServerAddress + ":" + destinationFilter.LocalServerPort;
                     break;
                 }
             }
@@ -2431,14 +2431,14 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
 
         private IEnumerable<AddressPortRange> GetAddressPortRanges(HttpTunnelRangeSettings httpTunnelRangeSettings, IList<DnsPorts> dnsPorts)
         {
-            IList<AddressPortRange> addresPortRanges = new List<AddressPortRange>();
+            IList<AddressPortRange> addressPortRanges = new List<AddressPortRange>();
 
-            foreach (AddressPortRange addresPortRange in httpTunnelRangeSettings.AddressPortRanges)
+            foreach (AddressPortRange addressPortRange in httpTunnelRangeSettings.AddressPortRanges)
             {
-                AddAddressPortRange(addresPortRanges, addresPortRange, dnsPorts);
+                AddAddressPortRange(addressPortRanges, addressPortRange, dnsPorts);
             }
 
-            return addresPortRanges;
+            return addressPortRanges;
         }
 
         private void AddAddressPortRange(
@@ -2557,10 +2557,10 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             {
                 TraceHelper.WriteLine(
                     "HttpTunnelClient.CreateLocalServer(). Enter. Token: \"" + destinationFilter.TunnelSettings.Token +
-                    "\". TunnelId: " + tunnelId + ". LA: \"" + destinationFilter.LocalServerAddess + "\". P: " +
+                    "\". TunnelId: " + tunnelId + ". LA: \"" + destinationFilter.LocalServerAddress + "\". P: " +
                     destinationFilter.LocalServerPort + ".", TraceLevel.Verbose);
             }
-            var localAddressPort = new AddressPort {Address = destinationFilter.LocalServerAddess, Port = destinationFilter.LocalServerPort};
+            var localAddressPort = new AddressPort {Address = destinationFilter.LocalServerAddress, Port = destinationFilter.LocalServerPort};
             LocalServer localServer = CreateLocalServer(httpTunnelSettings, localAddressPort, destinationFilter.DnsPorts, tunnelId, signalDestinationAddress);
             if (TraceHelper.IsVerbose)
             {
@@ -2623,16 +2623,16 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                 // under the same lock see a consistent state.
                 lock (_syncRoot)
                 {
-                    if (_backroundTimer != null)
+                    if (_backgroundTimer != null)
                     {
-                        _backroundTimer.Dispose();
-                        _backroundTimer = null;
+                        _backgroundTimer.Dispose();
+                        _backgroundTimer = null;
                     }
                 }
             }
             catch (Exception ex)
             {
-                TraceHelper.DumpException("HttpTunnelClient.DisposeInternal(). Error in _backroundTimer.Dispose().", ex);
+                TraceHelper.DumpException("HttpTunnelClient.DisposeInternal(). Error in _backgroundTimer.Dispose().", ex);
             }
             try
             {

@@ -11,7 +11,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
         protected const string DestinationAddressFilter = "ip.DstAddr";
         protected const string DestinationPortFilter = "tcp.DstPort";
         private readonly IList<BaseDnsPort> _dnsPorts;
-        private readonly string _localServerAddess;
+        private readonly string _localServerAddress;
         private readonly int _localServerPort;
 
         protected BaseDestinationFilter(ITraceHelper traceHelper, IHttpTunnelClientSettings httpTunnelClientSettings, HttpTunnelClient httpTunnelClient, BaseTunnelSettings httpTunnelSettings, Guid tunnelId, IList<BaseDnsPort> dnsPorts, BaseFilterData filterData, string destinationFilterCondition)
@@ -20,7 +20,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             _dnsPorts = dnsPorts;
             // The local server endpoint is taken from the filter data's destination address and
             // port.
-            _localServerAddess = filterData.DestinationAddress;
+            _localServerAddress = filterData.DestinationAddress;
             _localServerPort = filterData.Port;
         }
 
@@ -29,9 +29,9 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             get { return _dnsPorts; }
         }
 
-        public string LocalServerAddess
+        public string LocalServerAddress
         {
-            get { return _localServerAddess; }
+            get { return _localServerAddress; }
         }
 
         public int LocalServerPort
