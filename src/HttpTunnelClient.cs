@@ -295,9 +295,8 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                 {
                     // Example: with TunnelInactivityInterval = 60000, a tunnel first seen idle at
                     // 10:00:00 UTC is closed on the first tick at or after 10:01:00.
-                    DateTime utcNow = DateTime.UtcNow;
-                    TimeSpan timeDiff = utcNow.Subtract(keyValuePair.Value);
-                    if (!(timeDiff.TotalMilliseconds >= HttpTunnelClientSettings.TunnelInactivityInterval))
+                    TimeSpan timeDiff = DateTime.UtcNow.Subtract(keyValuePair.Value);
+                    if (timeDiff.TotalMilliseconds < HttpTunnelClientSettings.TunnelInactivityInterval)
                     {
                         continue;
                     }
@@ -335,12 +334,11 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                     for (int i = 0; i < _pendingFilters.Count; i++)
                     {
                         DestinationFilter destinationFilter = _pendingFilters[i];
-                        DateTime utcNow = DateTime.UtcNow;
-                        TimeSpan timeDiff = utcNow.Subtract(destinationFilter.CreateTimeUtc);
+                        TimeSpan timeDiff = DateTime.UtcNow.Subtract(destinationFilter.CreateTimeUtc);
                         // Pending filters age from their creation time. GetExistingTunnel resets
                         // that time when a pending filter is reused, which gives it a full new
                         // interval.
-                        if (!(timeDiff.TotalMilliseconds >= HttpTunnelClientSettings.TunnelInactivityInterval))
+                        if (timeDiff.TotalMilliseconds < HttpTunnelClientSettings.TunnelInactivityInterval)
                         {
                             continue;
                         }
@@ -577,8 +575,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                     // Only read for tracing. LocalEndPoint is null while the connect is still
                     // pending, which the probe's unanswered connect may well be.
                     int localPort = tcpClient.Client.LocalEndPoint == null ? 0 : ((IPEndPoint)tcpClient.Client.LocalEndPoint).Port;
-                    string TAGMessage = String.Format("{0} - TryConnect with local port {1}.", GetType().Name, localPort);
-                    TraceHelper.WriteLine(TAGMessage, TraceLevel.Verbose);
+                    TraceHelper.WriteLine(string.Format("{0} - TryConnect with local port {1}.", GetType().Name, localPort), TraceLevel.Verbose);
                 }
             }
             catch (SocketException)
@@ -1839,7 +1836,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             {
                 for (int i = 0; i < _pendingTunnels.Count; i++)
                 {
-                    if (!(_pendingTunnels[i].Id == destinationFilter.TunnelSettings.Id))
+                    if (_pendingTunnels[i].Id != destinationFilter.TunnelSettings.Id)
                     {
                         continue;
                     }

@@ -347,10 +347,9 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
             // instead of the captured IP. The port always comes from the filter.
             var dnsPort = FindDnsPort(sourceFilter.RemoteAddress, sourceFilter.RemotePort);
             var remoteAddress = dnsPort == null ? sourceFilter.RemoteAddress : dnsPort.Address;
-            var remotePort2 = sourceFilter.RemotePort;
 
             var session = this.CreateHttpClientSession(clientSocket, id,
-                remoteAddress, (ushort)remotePort2);
+                remoteAddress, (ushort)sourceFilter.RemotePort);
 
             // Registered before Start so that a session closing at once can still be found and
             // removed by HttpSessionClosed.
@@ -462,8 +461,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
             }
 
             if (this.TraceHelper.IsVerbose) {
-                var message = string.Format("{0} - SourceFilter not exists with port {1}.", GetType().Name, e.SourcePort);
-                WriteTraceMessageVerbose(message);
+                WriteTraceMessageVerbose(string.Format("{0} - SourceFilter not exists with port {1}.", GetType().Name, e.SourcePort));
             }
 
             var destinationFilter = (DestinationFilter)sender;
@@ -474,7 +472,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
             var addressPorts = new AddressPort[] { this.LocalAddressPort };
             // Built for return traffic: source and destination are swapped relative to the
             // captured packet, and it is matched on the external interface.
-            var sfd = new SourceFilterData() {
+            var sourceFilterData = new SourceFilterData() {
                 InterfaceIndex = ExternalInterfaceIndex,
                 SubInterfaceIndex = ExternalSubInterfaceIndex,
                 AddressPorts = addressPorts,
@@ -487,7 +485,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
             sourceFilter = new SourceFilter(TraceHelper,
                 this._httpTunnelClientSettings, this.HttpTunnelClient,
                 this.HttpTunnelSettings,
-                this.TunnelId, sfd) {
+                this.TunnelId, sourceFilterData) {
                     DnsPort = dnsPort
                 };
             lock (_sourceFilters) {
@@ -504,10 +502,10 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
 
         public BaseDnsPort FindDnsPort(string ip, int port) {
             foreach (var dnsPort in this.DnsPorts) {
-                var dnsPort2 = dnsPort as DnsPort;
-                if (dnsPort2 != null) {
-                    if (dnsPort2.Ip == ip && dnsPort2.Port == port) {
-                        return dnsPort2;
+                var singleDnsPort = dnsPort as DnsPort;
+                if (singleDnsPort != null) {
+                    if (singleDnsPort.Ip == ip && singleDnsPort.Port == port) {
+                        return singleDnsPort;
                     }
                 }
                 var dnsPorts = dnsPort as DnsPorts;

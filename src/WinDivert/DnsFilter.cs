@@ -420,11 +420,11 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
             return true;
         }
 
-        private static void Merge<T>(IList<T> l1, IEnumerable<T> l2)
+        private static void Merge<T>(IList<T> list, IEnumerable<T> values)
         {
-            foreach (T currentValue in l2)
+            foreach (T currentValue in values)
             {
-                l1.Add(currentValue);
+                list.Add(currentValue);
             }
         }
 
