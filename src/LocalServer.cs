@@ -21,12 +21,8 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client {
     /// handing it to an HTTP tunnel session.
     /// </summary>
     public class LocalServer : BaseBufferManangerUser {
-        //  Fields...
         private readonly IHttpTunnelClientSettings _httpTunnelClientSettings;
 
-        /// <summary>
-        /// Fields
-        /// </summary>
         private readonly ManualResetEvent _acceptCompleteSignal = new ManualResetEvent(false);
 
         /// <summary>
