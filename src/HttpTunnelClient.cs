@@ -247,9 +247,9 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                 {
                     if (_backgroundTimer != null)
                     {
-                        // -1 (Timeout.Infinite) for both values stops further callbacks until
+                        // Timeout.Infinite for both values stops further callbacks until
                         // finally re-arms the timer.
-                        _backgroundTimer.Change(-1, -1);
+                        _backgroundTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                     else
                     {
@@ -485,7 +485,6 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
                     networkInterface.NetworkInterfaceType != NetworkInterfaceType.Ethernet3Megabit &&
                     networkInterface.NetworkInterfaceType != NetworkInterfaceType.FastEthernetFx &&
                     networkInterface.NetworkInterfaceType != NetworkInterfaceType.FastEthernetT &&
-                    networkInterface.NetworkInterfaceType != NetworkInterfaceType.GigabitEthernet &&
                     networkInterface.NetworkInterfaceType != NetworkInterfaceType.GigabitEthernet)
                 {
                     continue;

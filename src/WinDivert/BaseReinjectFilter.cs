@@ -144,7 +144,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
                         "{0}({1}).GetIsContinue(). Exit. Remote Address: {2}. Remote Port: {3}. Not accepted for TunnelId: {4}. " +
                         "Target tunnel: {5}.",
                         GetType().Name, (MethodBase.GetCurrentMethod().DeclaringType ?? GetType()).Name,
-                        AddressHelper.Convert((long) WinDivertWrapperCommon.ntohl(remoteAddress)),
+                        AddressHelper.Convert(WinDivertWrapperCommon.ntohl(remoteAddress)),
                         WinDivertWrapperCommon.ntohs(remotePort),
                         TunnelId.ToString(),
                         targetTunnelId.ToString()));
@@ -160,7 +160,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client.WinDivert
                 WriteTraceMessageVerbose(string.Format("{0}({1}).GetIsContinue(). Remote Address: {2}. Remote Port: {3}. Accepted for TunnelId: {4}. Port: {5}. " +
                     "Target tunnel: {6}.",
                     GetType().Name, (MethodBase.GetCurrentMethod().DeclaringType ?? GetType()).Name,
-                    AddressHelper.Convert((long) WinDivertWrapperCommon.ntohl(remoteAddress)), 
+                    AddressHelper.Convert(WinDivertWrapperCommon.ntohl(remoteAddress)), 
                     WinDivertWrapperCommon.ntohs(remotePort),
                     TunnelId.ToString(),
                     port.ToString(),
