@@ -1257,7 +1257,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
         }
 
         /// <summary>
-        /// waitForClose is only traced here. withRemove is false only from StopTunnels, which is
+        /// waitForClose is handed on to LocalServer.Stop. withRemove is false only from StopTunnels, which is
         /// enumerating _localServers and clears it afterwards.
         /// </summary>
         private void CloseTunnel(Guid tunnelId, bool waitForClose, bool withRemove)
@@ -1283,7 +1283,7 @@ namespace BelvoVik.Tac.ClientServices.Tunnel.Client
             {
                 // A failed Stop is logged, and the routes and DNS entries are still released
                 // below, so a broken server does not leak them.
-                localServer.Stop();
+                localServer.Stop(waitForClose);
             }
             catch (Exception ex)
             {
